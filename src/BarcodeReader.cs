@@ -22,7 +22,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
             // The service must be an EAManagement instance. Any other implementation leaves this
             // null, and the next line fails.
             eaManagement = IEAManagement as EAManagement;
-            useEncryption = eaManagement.GetSettingsService().GetValueBool(SettingType.PIN_PAD_USE_ENCRYPTION);
+            useEncryption = eaManagement.GetSettingsService().GetValueBool(SettingType.UseEncryption);
         }
 
 

@@ -511,7 +511,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
       requestXml.Element("TRANSACTION")?.Add(new XElement("MAC", base64Mac));
 
       bool useEncryption =
-          eaManagement.GetSettingsService().GetValueBool(SettingType.MessageEncryption);
+          eaManagement.GetSettingsService().GetValueBool(SettingType.UseEncryption);
 
       var responseXml = await eaManagement.SendToDal(requestXml, useSecondaryPort, useEncryption, disconnectOnExit);
       return responseXml;

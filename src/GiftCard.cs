@@ -58,10 +58,9 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
                 new XElement("TRANSACTION",
                     new XElement("FUNCTION_TYPE", FunctionTypes.PAYMENT.ToString()),
                     new XElement("COMMAND",
-                        CommandTypes.ACTIVATE.ToString(),
-                        new XElement("PAYMENT_TYPE", GIFT),
-                        new XElement("TRANS_AMOUNT", Amount.ToString(decimalFormatSpecifier, CultureInfo.InvariantCulture))
-                    )
+                        CommandTypes.ACTIVATE.ToString()),
+                    new XElement("PAYMENT_TYPE", GIFT),
+                    new XElement("TRANS_AMOUNT", Amount.ToString(decimalFormatSpecifier, CultureInfo.InvariantCulture))
                 )
             );
 
@@ -95,10 +94,9 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
                 new XElement("TRANSACTION",
                     new XElement("FUNCTION_TYPE", FunctionTypes.PAYMENT.ToString()),
                     new XElement("COMMAND",
-                        CommandTypes.ADD_VALUE.ToString(),
-                        new XElement("PAYMENT_TYPE", GIFT),
-                        new XElement("TRANS_AMOUNT", Amount.ToString(decimalFormatSpecifier, CultureInfo.InvariantCulture))
-                    )
+                        CommandTypes.ADD_VALUE.ToString()),
+                    new XElement("PAYMENT_TYPE", GIFT),
+                    new XElement("TRANS_AMOUNT", Amount.ToString(decimalFormatSpecifier, CultureInfo.InvariantCulture))
                 )
             );
 
@@ -129,9 +127,8 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
                 new XElement("TRANSACTION",
                     new XElement("FUNCTION_TYPE", FunctionTypes.PAYMENT.ToString()),
                     new XElement("COMMAND",
-                        CommandTypes.BALANCE.ToString(),
-                        new XElement("PAYMENT_TYPE", GIFT)
-                    )
+                        CommandTypes.BALANCE.ToString()),
+                    new XElement("PAYMENT_TYPE", GIFT)
                 )
             );
 
@@ -162,9 +159,8 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
                 new XElement("TRANSACTION",
                     new XElement("FUNCTION_TYPE", FunctionTypes.PAYMENT.ToString()),
                     new XElement("COMMAND",
-                        CommandTypes.GIFT_CLOSE.ToString(),
-                        new XElement("PAYMENT_TYPE", GIFT)
-                    )
+                        CommandTypes.GIFT_CLOSE.ToString()),
+                    new XElement("PAYMENT_TYPE", GIFT)
                 )
             );
 
@@ -196,10 +192,9 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
                 new XElement("TRANSACTION",
                     new XElement("FUNCTION_TYPE", FunctionTypes.PAYMENT.ToString()),
                     new XElement("COMMAND",
-                        CommandTypes.DEACTIVATE.ToString(),
-                        new XElement("PAYMENT_TYPE", GIFT),
-                        new XElement("MANUAL_ENTRY", TRUE)
-                    )
+                        CommandTypes.DEACTIVATE.ToString()),
+                    new XElement("PAYMENT_TYPE", GIFT),
+                    new XElement("MANUAL_ENTRY", TRUE)
                 )
             );
 
@@ -255,7 +250,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
 
             // The encryption setting is read on each send, so a change applies from the next
             // request on.
-            bool useEncryption = eaManagement.GetSettingsService().GetValueBool(Domain.ExternalAccessoryManagement.SettingType.EAEncryptionEnabled);
+            bool useEncryption = eaManagement.GetSettingsService().GetValueBool(Domain.ExternalAccessoryManagement.SettingType.UseEncryption);
 
             XDocument responseXml = await eaManagement.SendToDal(requestXml, useSecondaryPort, useEncryption, disconnectOnExit);
 

@@ -224,15 +224,14 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
         }
 
         /// <summary>
-        /// A missing response or missing RESPONSE element maps to Unknown. A RESPONSE element
-        /// without RESULT_CODE throws NullReferenceException, because .Value is read without a null
-        /// check.
+        /// A missing response, a missing RESPONSE element or a RESPONSE element without
+        /// RESULT_CODE maps to Unknown.
         /// </summary>
         private LineItemResult ProcessResponse(XDocument responseXml)
         {
             Logger.Log(LoggingLevel.Trace, "LineItemService.ProcessResponse");
 
-            string resultCode = responseXml?.Element(XDocumentElements.RESPONSE.ToString())?.Element(XDocumentElements.RESULT_CODE.ToString()).Value;
+            string resultCode = responseXml?.Element(XDocumentElements.RESPONSE.ToString())?.Element(XDocumentElements.RESULT_CODE.ToString())?.Value;
 
             if (resultCode != null)
                 return ProcessResultCode(resultCode);
