@@ -85,7 +85,10 @@ namespace PointTerminal
                         new Thread(() => Serve(client)) { IsBackground = true }.Start();
                     }
                 }
-                catch (SocketException) { }
+                catch (Exception)
+                {
+                    // The listener was stopped.
+                }
             }) { IsBackground = true }.Start();
             return listener;
         }
