@@ -83,7 +83,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
 
                     var stream = client.GetStream();
                     var packet = Encoding.UTF8.GetBytes(requestXml.ToString(SaveOptions.DisableFormatting));
-                    using var aes = Aes.Create();
+                    using var aes = useEncryption ? Aes.Create() : null;
                     if (useEncryption)
                     {
                         aes.Key = Convert.FromBase64String(VerifonePoint.MAC);

@@ -58,8 +58,11 @@ namespace MelveDex.Engine.Plugin.Verifone.Point.Tests
         public async Task A_paired_session_starts_and_finishes(bool useEncryption)
         {
             using var rig = await Rig.Paired(useEncryption);
+            var received = "";
+            rig.Terminal.Received += request => received = request;
 
             Assert.Equal(SessionResponse.Successful, await rig.EFT.StartSessionAsync("INV0001"));
+            Assert.Equal(useEncryption, received.StartsWith("(encrypted)"));
             Assert.Equal(SessionResponse.SessionAlreadyActive, await rig.EFT.StartSessionAsync("INV0002"));
             Assert.Equal(SessionResponse.Successful, await rig.EFT.FinishSessionAsync());
             Assert.Equal(SessionResponse.NoActiveSession, await rig.EFT.FinishSessionAsync());

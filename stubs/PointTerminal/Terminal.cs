@@ -52,7 +52,7 @@ namespace PointTerminal
         public List<XElement> LineItems { get; } = new List<XElement>();
         public bool WaitingForCard { get { lock (gate) return cardWait != null; } }
 
-        /// <summary>Raised with the text of each request received.</summary>
+        /// <summary>Raised with the text of each request received, marked when it came encrypted.</summary>
         public event Action<string> Received;
 
         public void Start()
@@ -107,7 +107,7 @@ namespace PointTerminal
                         var packet = new byte[BinaryPrimitives.ReadInt32BigEndian(length)];
                         stream.ReadExactly(packet);
                         var request = Open(packet, out var key);
-                        Received?.Invoke(request.ToString());
+                        Received?.Invoke(key == null ? request.ToString() : "(encrypted) " + request);
                         packet = Encoding.UTF8.GetBytes(Answer(request.Root).ToString(SaveOptions.DisableFormatting));
                         if (key != null)
                         {
