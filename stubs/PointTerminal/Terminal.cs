@@ -181,10 +181,9 @@ namespace PointTerminal
                     case ("SESSION", "FINISH"):
                         session = null;
                         return Response("-1", "Session finished");
-                    case ("PAYMENT", "CAPTURE"):
-                        return Transaction("SALE", request, (++lastNumber).ToString(), decimal.Parse(request.Element("TRANS_AMOUNT").Value, CultureInfo.InvariantCulture));
-                    case ("PAYMENT", "CREDIT"):
-                        return Transaction("CREDIT", request, (++lastNumber).ToString(), decimal.Parse(request.Element("TRANS_AMOUNT").Value, CultureInfo.InvariantCulture));
+                    case ("PAYMENT", "CAPTURE" or "CREDIT"):
+                        return Transaction(command == "CAPTURE" ? "SALE" : "CREDIT", request, (++lastNumber).ToString(),
+                            decimal.Parse(request.Element("TRANS_AMOUNT").Value, CultureInfo.InvariantCulture));
                     case ("PAYMENT", "VOID"):
                         var ctroutd = request.Element("CTROUTD")?.Value ?? "";
                         if (!transactions.TryGetValue(ctroutd, out var original))
@@ -239,14 +238,15 @@ namespace PointTerminal
         /// </summary>
         private string Verify(XElement request)
         {
-            if (!pairings.TryGetValue(request.Element("MAC_LABEL")?.Value ?? "", out var pairing))
+            var label = request.Element("MAC_LABEL")?.Value ?? "";
+            if (!pairings.TryGetValue(label, out var pairing))
                 return "Not paired";
             var counter = request.Element("COUNTER")?.Value ?? "";
             if (!int.TryParse(counter, out var number) || number <= pairing.Counter)
                 return "Counter not above the last one";
             if (request.Element("MAC")?.Value != Convert.ToBase64String(HMACSHA256.HashData(pairing.Key, Encoding.UTF8.GetBytes(counter))))
                 return "Wrong MAC";
-            pairings[request.Element("MAC_LABEL").Value] = (pairing.Key, number);
+            pairings[label] = (pairing.Key, number);
             return null;
         }
 
