@@ -10,8 +10,6 @@ using MelveDex.Engine.Plugin.Verifone.Point;
 
 var amount = decimal.Parse(args[0], CultureInfo.InvariantCulture);
 var eaManagement = new EAManagement(new SettingsService());
-if (args.Length > 1)
-    await eaManagement.PairDevice(args[1]);
 
 // EFT is internal to the plug-in: the engine creates it through its type in the plug-in's assembly.
 var eft = Activator.CreateInstance(typeof(EAManagement).Assembly.GetType("MelveDex.Engine.Plugin.Verifone.Point.EFT"), eaManagement);
@@ -22,6 +20,8 @@ payments.ProgressUpdate += message => Console.WriteLine("... " + message);
 
 try
 {
+    if (args.Length > 1)
+        await eaManagement.PairDevice(args[1]);
     Console.WriteLine("Session: " + await sessions.StartSessionAsync(DateTime.Now.ToString("HHmmss")));
     try
     {
