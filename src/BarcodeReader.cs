@@ -308,7 +308,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
             if (status != null)
             {
                 ProcessResultCode(status);
-                string result = responseXml?.Element("RESPONSE")?.Element("RESULT")?.Value;
+                string result = responseXml?.Element("RESPONSE")?.Element("RESULT")?.Value ?? string.Empty;
                 return result;
             }
             else throw new BarcodeException(BarcodeException.BRErrorCode.GENERAL_ERROR, ReadResponseText(responseXml));

@@ -147,6 +147,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
         ProcessResponse(ref response, responseXml, refundRequest.TransactionId);
         response.TransactionType = TransactionType.Refund;
 
+        response.AmountBreakdown ??= refundRequest.AmountBreakdown;
         response.AmountBreakdown.CurrencyCode = refundRequest.AmountBreakdown.CurrencyCode;
 
         return response;
@@ -196,6 +197,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
         ProcessResponse(ref response, responseXml, voidRequest.TransactionId);
         response.TransactionType = TransactionType.Void;
 
+        response.AmountBreakdown ??= voidRequest.AmountBreakdown;
         response.AmountBreakdown.CurrencyCode = voidRequest.AmountBreakdown.CurrencyCode;
 
         return response;

@@ -1,10 +1,14 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using MelveDex.Engine.Domain.EFT;
+using MelveDex.Engine.Domain.ExternalAccessoryManagement;
 using Xunit;
 
 namespace MelveDex.Engine.Plugin.Verifone.Point.Tests
@@ -60,6 +64,43 @@ namespace MelveDex.Engine.Plugin.Verifone.Point.Tests
 
             Assert.Equal((AuthorizationStatus.Authorized, TransactionType.Refund, "2"), (refund.AuthorizationStatus, refund.TransactionType, refund.EFTTransactionId));
             Assert.Equal(12.50m, refund.AmountBreakdown.TotalAmount);
+        }
+
+        [Fact]
+        public async Task A_refund_and_a_void_answered_without_a_result_code_fail_with_the_device_text()
+        {
+            using var rig = await Rig.Paired(useEncryption: false);
+            rig.Settings.SetValue(SettingType.Port, AnswerAlways("<RESPONSE><RESPONSE_TEXT>Host unreachable</RESPONSE_TEXT></RESPONSE>"));
+
+            var refund = await rig.EFT.RefundAsync(new RefundRequest { TransactionId = "T2", AmountBreakdown = new AmountBreakdown { TotalAmount = 1.00m } });
+            var voided = await rig.EFT.VoidAsync(new VoidRequest { TransactionId = "T3", EFTTransactionId = "1", TenderType = TenderType.CreditCard });
+
+            foreach (var response in new[] { refund, voided })
+                Assert.Equal((AuthorizationStatus.FatalError, "Host unreachable"), (response.AuthorizationStatus, response.EftMessage));
+        }
+
+        /// <summary>A terminal on 127.0.0.1 that gives every request on its one connection the same plain reply.</summary>
+        private static int AnswerAlways(string reply)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using var client = listener.AcceptTcpClient();
+                listener.Stop();
+                var stream = client.GetStream();
+                var length = new byte[4];
+                var answer = Encoding.UTF8.GetBytes(reply);
+                while (true)
+                {
+                    stream.ReadExactly(length);
+                    stream.ReadExactly(new byte[BinaryPrimitives.ReadInt32BigEndian(length)]);
+                    BinaryPrimitives.WriteInt32BigEndian(length, answer.Length);
+                    stream.Write(length);
+                    stream.Write(answer);
+                }
+            });
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         [Fact]
