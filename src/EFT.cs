@@ -64,17 +64,17 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
       // Amounts are formatted with the invariant culture and "#0.00". For example, 5m becomes
       // "5.00" and 0.5m becomes "0.50", whatever the device locale.
       requestXml.Element("TRANSACTION").Add(
-          new XElement("TRANS_AMOUNT", ((BaseRequest)purchaseRequest).AmountBreakdown.TotalAmount.ToString(decimalFormatSpecifier, System.Globalization.CultureInfo.InvariantCulture)));
+          new XElement("TRANS_AMOUNT", purchaseRequest.AmountBreakdown.TotalAmount.ToString(decimalFormatSpecifier, CultureInfo.InvariantCulture)));
 
       // CASHBACK_AMNT and TIP_AMOUNT are sent only when greater than zero. Zero means the element
       // is left out.
-      if (((BaseRequest)purchaseRequest).AmountBreakdown.CashbackAmount > decimal.Zero)
+      if (purchaseRequest.AmountBreakdown.CashbackAmount > decimal.Zero)
         requestXml.Element("TRANSACTION").Add(
-            new XElement("CASHBACK_AMNT", ((BaseRequest)purchaseRequest).AmountBreakdown.CashbackAmount.ToString(decimalFormatSpecifier, System.Globalization.CultureInfo.InvariantCulture)));
-      if (((BaseRequest)purchaseRequest).AmountBreakdown.TipAmount > decimal.Zero)
+            new XElement("CASHBACK_AMNT", purchaseRequest.AmountBreakdown.CashbackAmount.ToString(decimalFormatSpecifier, CultureInfo.InvariantCulture)));
+      if (purchaseRequest.AmountBreakdown.TipAmount > decimal.Zero)
         requestXml.Element("TRANSACTION").Add(
-            new XElement("TIP_AMOUNT", ((BaseRequest)purchaseRequest).AmountBreakdown.TipAmount.ToString(decimalFormatSpecifier, System.Globalization.CultureInfo.InvariantCulture)));
-      if (((BaseRequest)purchaseRequest).ManualEntry)
+            new XElement("TIP_AMOUNT", purchaseRequest.AmountBreakdown.TipAmount.ToString(decimalFormatSpecifier, CultureInfo.InvariantCulture)));
+      if (purchaseRequest.ManualEntry)
         requestXml.Element("TRANSACTION").Add(new XElement("MANUAL_ENTRY", "TRUE"));
 
       try
@@ -83,17 +83,17 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
 
         PublishProgressUpdate("Processing purchase response");
         TransactionResponse response = new TransactionResponse();
-        ProcessResponse(ref response, responseXml, ((BaseRequest)purchaseRequest).TransactionId);
+        ProcessResponse(ref response, responseXml, purchaseRequest.TransactionId);
         response.TransactionType = TransactionType.Purchase;
 
         // The request's breakdown is used when ProcessResponse set none, which happens when the
         // reply carries no result code.
         if (response.AmountBreakdown == null)
         {
-          response.AmountBreakdown = ((BaseRequest)purchaseRequest).AmountBreakdown;
+          response.AmountBreakdown = purchaseRequest.AmountBreakdown;
         }
         // The reply carries no currency, so it is always copied from the request.
-        response.AmountBreakdown.CurrencyCode = ((BaseRequest)purchaseRequest).AmountBreakdown.CurrencyCode;
+        response.AmountBreakdown.CurrencyCode = purchaseRequest.AmountBreakdown.CurrencyCode;
         Logger.Log(LoggingLevel.Verbose, "Response:" + response.ToString());
 
         return response;
@@ -125,7 +125,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
         new XElement("TRANSACTION",
           new XElement("FUNCTION_TYPE", FunctionTypes.PAYMENT.ToString()),
           new XElement("COMMAND", CommandTypes.CREDIT.ToString()),
-          new XElement("TRANS_AMOUNT", refundRequest.AmountBreakdown.TotalAmount.ToString(decimalFormatSpecifier, System.Globalization.CultureInfo.InvariantCulture))
+          new XElement("TRANS_AMOUNT", refundRequest.AmountBreakdown.TotalAmount.ToString(decimalFormatSpecifier, CultureInfo.InvariantCulture))
           ));
 
       // CTROUTD and PAYMENT_TYPE are sent only when the refund references a terminal transaction.
@@ -515,8 +515,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
       bool useEncryption =
           eaManagement.GetSettingsService().GetValueBool(SettingType.UseEncryption);
 
-      var responseXml = await eaManagement.SendToDal(requestXml, useSecondaryPort, useEncryption, disconnectOnExit);
-      return responseXml;
+      return await eaManagement.SendToDal(requestXml, useSecondaryPort, useEncryption, disconnectOnExit);
     }
 
     private void ProcessResponse(ref TransactionResponse response, XDocument responseXml, string clientId)
@@ -586,13 +585,13 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
       {
         // The message comes from Error/Message, then RESPONSE_TEXT, then fixed text, and the
         // result is always FatalError and Failed.
-        var etxMessage = responseXml?.Element("Error")?.Element("Message")?.Value ??
+        var errorMessage = responseXml?.Element("Error")?.Element("Message")?.Value ??
                          responseXml?.Element("RESPONSE")?.Element("RESPONSE_TEXT")?.Value ??
                          "MelveDexVeriFonePoint PairDevice POINT response was NULL or malformed";
         response.TransactionId = clientId;
         response.AuthorizationStatus = AuthorizationStatus.FatalError;
         response.ResultCode = ResultCode.Failed;
-        response.EftMessage = etxMessage;
+        response.EftMessage = errorMessage;
       }
     } // ProcessResponse(ref TransactionResponse response, XDocument responseXml, string clientId)
 
@@ -689,12 +688,12 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
     {
       var receipts = new List<Receipt>();
       // Either a missing RECEIPT_DATA or no RECEIPT children gives an empty list, never null.
-      var receipts_xml = responseXml?.Element("RESPONSE")?.Element("RECEIPT_DATA")?.Elements("RECEIPT");
+      var receiptsXml = responseXml?.Element("RESPONSE")?.Element("RECEIPT_DATA")?.Elements("RECEIPT");
 
-      if (receipts_xml == null)
+      if (receiptsXml == null)
         return receipts;
 
-      var receiptsXmlList = receipts_xml.ToList();
+      var receiptsXmlList = receiptsXml.ToList();
       if (receiptsXmlList.Count() == 0)
         return receipts;
 
@@ -768,9 +767,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
         throw new EFTException(EFTException.EFTErrorCode.Unknown, ex.Message, ex);
       }
 
-      var response = ProcessGetTransactionResponse(xmlResponse);
-
-      return response;
+      return ProcessGetTransactionResponse(xmlResponse);
     }
 
     private TransactionResponse ProcessGetTransactionResponse(XDocument deviceResponse)
