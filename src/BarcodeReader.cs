@@ -17,12 +17,12 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
         bool useEncryption = false;
         bool isActive = false;
 
-        public BarcodeReader(IEAManagement IEAManagement)
+        public BarcodeReader(IEAManagement eaManagement)
         {
             // The service must be an EAManagement instance. Any other implementation leaves this
             // null, and the next line fails.
-            eaManagement = IEAManagement as EAManagement;
-            useEncryption = eaManagement.GetSettingsService().GetValueBool(SettingType.UseEncryption);
+            this.eaManagement = eaManagement as EAManagement;
+            useEncryption = this.eaManagement.GetSettingsService().GetValueBool(SettingType.UseEncryption);
         }
 
 

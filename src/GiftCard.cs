@@ -35,11 +35,11 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
         /// Only the concrete EAManagement type is accepted, because SendToDal needs its
         /// VerifonePoint and settings. Null or any other implementation throws EANotAvailable.
         /// </summary>
-        public GiftCard(IEAManagement IEAManagement) 
+        public GiftCard(IEAManagement eaManagement) 
         {
-            if ((IEAManagement != null) && (IEAManagement is EAManagement))
+            if ((eaManagement != null) && (eaManagement is EAManagement))
             {
-                eaManagement = IEAManagement as EAManagement;
+                this.eaManagement = eaManagement as EAManagement;
             }
             else
             {
@@ -250,7 +250,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
 
             // The encryption setting is read on each send, so a change applies from the next
             // request on.
-            bool useEncryption = eaManagement.GetSettingsService().GetValueBool(Domain.ExternalAccessoryManagement.SettingType.UseEncryption);
+            bool useEncryption = eaManagement.GetSettingsService().GetValueBool(SettingType.UseEncryption);
 
             XDocument responseXml = await eaManagement.SendToDal(requestXml, useSecondaryPort, useEncryption, disconnectOnExit);
 

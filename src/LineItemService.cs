@@ -24,11 +24,11 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
         /// pairing data and SendToDal. Any other IEAManagement implementation fails here rather
         /// than on the first request.
         /// </summary>
-        public LineItemService(IEAManagement IEAManagement)
+        public LineItemService(IEAManagement eaManagement)
         {
-            if (IEAManagement is EAManagement)
+            if (eaManagement is EAManagement)
             {
-                eaManagement = IEAManagement as EAManagement;
+                this.eaManagement = eaManagement as EAManagement;
             }
             else
             {
