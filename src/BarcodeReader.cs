@@ -62,9 +62,9 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
                     writer.WriteStartElement(XDocumentElements.TRANSACTION.ToString());
                     writer.WriteElementString(XDocumentElements.FUNCTION_TYPE.ToString(), FunctionTypes.BARCODE.ToString());
                     writer.WriteElementString(XDocumentElements.COMMAND.ToString(), CommandTypes.BCCONFIG.ToString());
-                    writer.WriteElementString(BarcodeSettings.BarcodeElement.BCCFG_TRIGMODE.ToString(), 2.ToString());
-                    writer.WriteElementString(BarcodeSettings.BarcodeElement.BCCFG_AUTOBEEP.ToString(), 1.ToString());
-                    writer.WriteElementString(BarcodeSettings.BarcodeElement.BCCFG_PICKLIST.ToString(), 0.ToString());
+                    writer.WriteElementString(BarcodeSettings.BarcodeElement.BCCFG_TRIGMODE.ToString(), "2");
+                    writer.WriteElementString(BarcodeSettings.BarcodeElement.BCCFG_AUTOBEEP.ToString(), "1");
+                    writer.WriteElementString(BarcodeSettings.BarcodeElement.BCCFG_PICKLIST.ToString(), "0");
                     writer.WriteElementString(BarcodeSettings.BarcodeElement.BCCFG_SESTIMEOUT.ToString(), sessionTimeout.ToString());
                     writer.WriteElementString(BarcodeSettings.BarcodeElement.BCCFG_PHONDISMODE.ToString(), "0");
                     writer.WriteEndElement();
@@ -287,8 +287,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
             requestXml.Element("TRANSACTION")?.Add(new XElement("COUNTER", nextCounter));
             requestXml.Element("TRANSACTION")?.Add(new XElement("MAC", base64Mac));
 
-            XDocument responseXml = await eaManagement.SendToDal(requestXml, useSecondaryPort, useEncryption, disconnectOnExit);
-            return responseXml;
+            return await eaManagement.SendToDal(requestXml, useSecondaryPort, useEncryption, disconnectOnExit);
         }
 
 
@@ -308,8 +307,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
             if (status != null)
             {
                 ProcessResultCode(status);
-                string result = responseXml?.Element("RESPONSE")?.Element("RESULT")?.Value ?? string.Empty;
-                return result;
+                return responseXml?.Element("RESPONSE")?.Element("RESULT")?.Value ?? string.Empty;
             }
             else throw new BarcodeException(BarcodeException.BRErrorCode.GENERAL_ERROR, ReadResponseText(responseXml));
         }

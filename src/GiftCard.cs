@@ -69,9 +69,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
                 PublishProgressUpdate("Processing gift card activation");
 
                 XDocument responseXml = await SendToDal(requestXml);
-                GiftCardResponse GiftCardResponse = ProcessResponse(responseXml, GiftCardAction.Activate);
-
-                return GiftCardResponse;
+                return ProcessResponse(responseXml, GiftCardAction.Activate);
             }
             catch (Exception e)
             {
@@ -105,9 +103,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
                 PublishProgressUpdate("Processing gift card add value");
 
                 XDocument responseXml = await SendToDal(requestXml);
-                GiftCardResponse GiftCardResponse = ProcessResponse(responseXml, GiftCardAction.AddValue);
-
-                return GiftCardResponse;
+                return ProcessResponse(responseXml, GiftCardAction.AddValue);
             }
             catch (Exception e)
             {
@@ -137,9 +133,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
                 PublishProgressUpdate("Processing gift card balance");
 
                 XDocument responseXml = await SendToDal(requestXml);
-                GiftCardResponse GiftCardResponse = ProcessResponse(responseXml, GiftCardAction.BalanceInquiry);
-
-                return GiftCardResponse;
+                return ProcessResponse(responseXml, GiftCardAction.BalanceInquiry);
             }
             catch (Exception e)
             {
@@ -169,9 +163,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
                 PublishProgressUpdate("Processing gift card cancel");
 
                 XDocument responseXml = await SendToDal(requestXml);
-                GiftCardResponse GiftCardResponse = ProcessResponse(responseXml, GiftCardAction.CloseCard);
-
-                return GiftCardResponse;
+                return ProcessResponse(responseXml, GiftCardAction.CloseCard);
             }
             catch (Exception e)
             {
@@ -203,9 +195,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
                 PublishProgressUpdate("Processing gift card deactivation");
 
                 XDocument responseXml = await SendToDal(requestXml);
-                GiftCardResponse GiftCardResponse = ProcessResponse(responseXml, GiftCardAction.Deactivate);
-
-                return GiftCardResponse;
+                return ProcessResponse(responseXml, GiftCardAction.Deactivate);
             }
             catch (Exception e)
             {
@@ -252,9 +242,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
             // request on.
             bool useEncryption = eaManagement.GetSettingsService().GetValueBool(SettingType.UseEncryption);
 
-            XDocument responseXml = await eaManagement.SendToDal(requestXml, useSecondaryPort, useEncryption, disconnectOnExit);
-
-            return responseXml;
+            return await eaManagement.SendToDal(requestXml, useSecondaryPort, useEncryption, disconnectOnExit);
         }
 
         private GiftCardResponse ProcessResponse(XDocument responseXml, GiftCardAction action)

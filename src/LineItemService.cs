@@ -218,9 +218,7 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
 
             var useEncryption = eaManagement.GetSettingsService().GetValueBool(SettingType.UseEncryption);
 
-            var responseXml = await eaManagement.SendToDal(requestXml, useSecondaryPort, useEncryption, disconnectOnExit);
-
-            return responseXml;
+            return await eaManagement.SendToDal(requestXml, useSecondaryPort, useEncryption, disconnectOnExit);
         }
 
         /// <summary>
