@@ -96,15 +96,15 @@ namespace MelveDex.Engine.Plugin.Verifone.Point
                 throw new ArgumentException("IP address can't be empty.");
             }
 
-            var IPNumbers = val.Split('.');
+            var ipNumbers = val.Split('.');
 
-            if (IPNumbers.Length != 4)
+            if (ipNumbers.Length != 4)
             {
                 Logger.Log(LoggingLevel.Error, "IP address needs to be four integer values (0..254), separated by dots");
                 throw new ArgumentException("IP address needs to be four integer values (0..254), separated by dots.");
             }
 
-            if (!IPNumbers.All(r => byte.TryParse(r, out _)))
+            if (!ipNumbers.All(r => byte.TryParse(r, out _)))
             {
                 Logger.Log(LoggingLevel.Error, "IP address needs to be four integer values (0..254), separated by dots");
                 throw new ArgumentException("IP address needs to be four integer values (0..254), separated by dots.");
